@@ -761,7 +761,7 @@ namespace CornerTranslator
             string srcFinal, tgtFinal;
             // The text is passed through Expander only when AI features are allowed and the
             // expander setting is on. Otherwise the raw text is sent.
-            string txtEff = (_settings.EffectiveAllowsAi && _settings.UseSourceExpander) ? Expander.Expand(text) : text;
+            string txtEff = (_settings.EffectiveAllowsAi && _settings.UseSourceExpander) ? PersianEngine.PreparePersianForMachineTranslation(text, _settings.AiTone) : text;
 
             if (_settings.SmartAutoFlip)
             {
@@ -1003,7 +1003,7 @@ namespace CornerTranslator
                 return;
             }
 
-            string url = "https://api.languagetool.org/v2/check";
+            string url = (Environment.GetEnvironmentVariable("CORNER_LANGUAGETOOL_URL") ?? "https://api.languagetool.org").TrimEnd('/') + "/v2/check";
             // The form fields sent are the text, a language code derived from SourceLang (auto
             // becomes "en") and the "picky" check level.
             var parts = new List<KeyValuePair<string, string>>{

@@ -32,7 +32,7 @@ namespace CornerTranslator
             // The foreground window is read before the awaited capture, so the paste later targets
             // the window that was active at click time.
             nint foregroundHwnd = Win32Interop.GetForegroundWindow();
-            string? captured = await _selectionWatcher.CaptureSelectionTextOnlyAsync(blockClipboardSideEffects: true);
+            string? captured = await _selectionWatcher.CaptureSelectionTextOnlyAsync(allowSelectAllFallback: false);
             if (!string.IsNullOrWhiteSpace(captured))
             {
                 await TranslateAndReplaceInWindowAsync(captured, foregroundHwnd);
@@ -49,14 +49,14 @@ namespace CornerTranslator
                 return;
             }
 
-            await _selectionWatcher.CaptureCurrentSelectionAsync(blockClipboardSideEffects: true);
+            await _selectionWatcher.CaptureCurrentSelectionAsync(saveToVocab: true);
         }
 
         private async void OnTranslateHotkeyTriggered(object? sender, EventArgs e)
         {
             // The selection is tried first with clipboard side effects allowed; if it gives null
             // or whitespace, the current clipboard text is used instead.
-            string? text = await _selectionWatcher.CaptureSelectionTextOnlyAsync(blockClipboardSideEffects: false);
+            string? text = await _selectionWatcher.CaptureSelectionTextOnlyAsync(allowSelectAllFallback: false);
             if (string.IsNullOrWhiteSpace(text))
             {
                 text = await TryReadClipboardTextAsync();
@@ -206,44 +206,13 @@ namespace CornerTranslator
             // Stopping the debounce timer drops any pending delayed run, leaving the direct call
             // below as the one translation.
             _debounceTimer.Stop();
-            await RunTranslationAsync(trimmed, saveHistory: true);
+            await RunTranslationAsync(trimmed, saveToHistory: true);
         }
 
         private async void RunTranslateButton_Click(object sender, RoutedEventArgs e)
         {
             _debounceTimer.Stop();
-            await RunTranslationAsync(_txtSource.Text, saveHistory: true);
-        }
-
-        private static async Task<string?> TryReadClipboardTextAsync()
-        {
-            // Up to four attempts are made, waiting 35 ms after each failed read; three failures
-            // followed by a success wait 105 ms, and four failures return null.
-            for (int attempt = 0; attempt < 4; attempt++)
-            {
-                bool retry = false;
-                try
-                {
-                    if (System.Windows.Clipboard.ContainsText())
-                    {
-                        return System.Windows.Clipboard.GetText();
-                    }
-
-                    // A clipboard with no text returns null at once, without retrying.
-                    return null;
-                }
-                catch
-                {
-                    retry = true;
-                }
-
-                if (retry)
-                {
-                    await Task.Delay(35);
-                }
-            }
-
-            return null;
+            await RunTranslationAsync(_txtSource.Text, saveToHistory: true);
         }
     }
 }

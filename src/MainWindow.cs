@@ -369,12 +369,12 @@ namespace CornerTranslator
                                 // status and shows the exception message.
                                 _txtSource.Text = await _translator.PerformOcrAsync(file);
                                 await TranslateNow();
-                                BurntToast("متن تصویر با موفقیت ترجمه شد");
+                                ShowToast("متن تصویر با موفقیت ترجمه شد", "Glass_Success");
                             }
                             catch (Exception ex)
                             {
                                 _lblStatus.Text = "خطا در پردازش تصویر";
-                                BurntToast(ex.Message);
+                                ShowToast(ex.Message, "Glass_Amber");
                             }
                             return;
                         }
@@ -410,7 +410,7 @@ namespace CornerTranslator
                         ? dropped.Substring(0, 6000)
                         : dropped;
 
-                    BurntToast("متن مورد نظر رها شد ✓");
+                    ShowToast("متن مورد نظر رها شد ✓", "Glass_Success");
                     await TranslateNow();
                 }
             }

@@ -1096,7 +1096,7 @@ namespace CornerTranslator
                     // The last part is a cache marker for cached results, otherwise engine and
                     // latency; a fresh result from engine X in 350 ms ends with "X (350ms)", after
                     // the target and source display names separated by an arrow.
-                    string sourceInfo = res.FromCache ? "⚡ کش" : string.Format("{0} ({1}ms)", res.EngineUsed, res.LatencyMs);
+                    string sourceInfo = res.IsFromCache ? "⚡ کش" : string.Format("{0} ({1}ms)", res.EngineUsed, res.LatencyMs);
                     _lblStatus.Text = string.Format("{0}{1} ← {2}  •  {3}", prefix, SupportedLanguages.GetDisplayName(res.EffectiveTargetLang), SupportedLanguages.GetDisplayName(res.DetectedSourceLang), sourceInfo);
                     _lblStatus.SetResourceReference(Control.ForegroundProperty, "Glass_Success");
 
