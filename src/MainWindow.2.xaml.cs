@@ -795,6 +795,9 @@ namespace CornerTranslator
                 // overwrite newer output.
                 if (ct.IsCancellationRequested) return;
                 double latencyMs = (DateTime.UtcNow - t0).TotalMilliseconds;
+                _lastDetectedLang = res.DetectedSourceLang;
+                _lastEffectiveTargetLang = res.EffectiveTargetLang;
+                if (saveToHistory && res.Success) AddToHistory(text, res.TranslatedText, res.DetectedSourceLang, res.EffectiveTargetLang);
 
                 _txtOutput.Text = res.TranslatedText;
                 _lblOutputPlaceholder.Visibility = string.IsNullOrEmpty(res.TranslatedText) ? Visibility.Visible : Visibility.Collapsed;
@@ -911,12 +914,12 @@ namespace CornerTranslator
             _settings.Engine = Equals(_cmbEngine.SelectedValue, EngineOpenAiCompatible) ? EngineOpenAiCompatible : EngineGoogle;
             _settings.OpenAiModel = _txtAiModel.Text.Trim();
             _settings.OpenAiBaseUrl = _txtOpenAiBase.Text.Trim();
-            _settings.OpenAiApiKey = _txtAiKey.Password.Trim();
+            _settings.OpenAiApiKey = _txtApiKey.Text.Trim();
             _isUpdatingUi = false;
             SettingsService.SaveSettings(_settings);
 
-            _lblAiTestResult.Text = "در حال تست اتصال...";
-            _lblAiTestResult.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Accent");
+            _lblEngineTestStatus.Text = "در حال تست اتصال...";
+            _lblEngineTestStatus.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Accent");
 
             try
             {
@@ -927,13 +930,13 @@ namespace CornerTranslator
                     false,
                     CancellationToken.None);
 
-                _lblAiTestResult.Text = $"✓ موفق ({_translator.LastRouteLabel}): {res.TranslatedText}\nبازنویسی منابع: +{_translator.LastExpansionAddedChars} کاراکتر";
-                _lblAiTestResult.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Success");
+                _lblEngineTestStatus.Text = $"✓ موفق ({_translator.LastRouteLabel}): {res.TranslatedText}\nبازنویسی منابع: +{_translator.LastExpansionAddedChars} کاراکتر";
+                _lblEngineTestStatus.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Success");
             }
             catch (Exception ex)
             {
-                _lblAiTestResult.Text = "خطا در اتصال به موتور: " + ex.Message;
-                _lblAiTestResult.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Rose");
+                _lblEngineTestStatus.Text = "خطا در اتصال به موتور: " + ex.Message;
+                _lblEngineTestStatus.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Rose");
             }
         }
 

@@ -81,8 +81,8 @@ namespace CornerTranslator
             ApplyWatcherConfig();
             _selectionWatcher.SetEnabled(_settings.AutoTranslateSelection);
 
-            // The executing assembly's file location is the path passed to the autostart setting.
-            var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            // The running program's own path is the one passed to the autostart setting.
+            var exePath = Environment.ProcessPath;
             SettingsService.SetAutoStart(_chkAutoStart.IsChecked == true, exePath);
 
             // The hotkey is registered again so that a changed HotkeyPreset takes effect without a
