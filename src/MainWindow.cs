@@ -243,9 +243,20 @@ namespace CornerTranslator
             // The pill can ask for a process to be excluded, and the request is forwarded to
             // AddExcludedProcess.
             _floatingPill.ExcludeProcessRequested += procName => AddExcludedProcess(procName);
+            _floatingPill.TranslateRequested += HandlePillClickAsync;
+            _floatingPill.SpeakRequested += t => _ = _translator.SpeakAsync(t, TranslationService.LooksLikePersian(t) ? "fa" : "en", _settings.TtsMaleVoice);
+            _floatingPill.ReplaceRequested += (t, pt, hwnd) => _ = TranslateAndReplaceInWindowAsync(t, hwnd);
 
             _selectionPopup = new SelectionPopupWindow(_translator, _settings);
             _selectionPopup.TextCopied += t => _lastSelfCopiedText = t;
+            _selectionPopup.ReplaceInAppRequested += (hwnd, t) => _ = _selectionWatcher.PasteTranslationToWindowAsync(hwnd, t);
+            _selectionPopup.OpenInMainRequested += (text, lang) =>
+            {
+                _settings.TargetLang = lang;
+                UpdateTargetPillVisuals();
+                _ = TranslateExternalTextAsync(text);
+                RestoreAndFocus();
+            };
             // The popup gets delegates instead of the vocabulary list, so lookups and saves still
             // go through this window's methods.
             _selectionPopup.IsWordSavedQuery = IsWordInVocab;
