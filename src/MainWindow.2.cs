@@ -806,6 +806,10 @@ namespace CornerTranslator
             cardContainer.Children.Add(cardAnswer);
 
             _flashcardPanel.Child = cardContainer;
+            if (_settings.FlashcardAutoSpeak)
+            {
+                await _translator.SpeakAsync(item.Word, _lastEffectiveTargetLang ?? "en", _settings.TtsMaleVoice);
+            }
         }
 
         /// <summary>

@@ -54,6 +54,7 @@ namespace CornerTranslator
             for (int i = 0; i < 8; i++)
             {
                 bool opened = false;
+                string? rawText = null;
                 try
                 {
                     if (System.Windows.Clipboard.ContainsText(System.Windows.TextDataFormat.UnicodeText))
@@ -95,7 +96,7 @@ namespace CornerTranslator
                                     // memory, which is the layout of CF_UNICODETEXT.
                                     string? txt = Marshal.PtrToStringUni(p);
                                     if (!string.IsNullOrWhiteSpace(txt))
-                                        return txt;
+                                        rawText = txt;
                                 }
                                 finally
                                 {
@@ -104,6 +105,7 @@ namespace CornerTranslator
                             }
                         }
                         CloseClipboard();
+                        if (rawText != null) return rawText;
                     }
                     else
                     {
@@ -665,6 +667,7 @@ namespace CornerTranslator
         /// </summary>
         private async void DebounceTimer_Tick(object? sender, EventArgs e)
         {
+            _debounceTimer.Stop();
             if (_tabTranslate.Visibility != Visibility.Visible)
             {
                 ShowTranslateTab();
@@ -832,6 +835,8 @@ namespace CornerTranslator
                 // A null dictionary is replaced with an empty list. BuildMainNotesSummary then
                 // returns an empty string and the note border stays collapsed.
                 string notes = BuildMainNotesSummary(res.Dictionary ?? new List<DictionaryGroup>());
+                _lastMainNotes = notes;
+                _lastMainExample = (res.Examples != null && res.Examples.Count > 0) ? res.Examples[0] : "";
                 _vocabNoteBorder.Visibility = string.IsNullOrWhiteSpace(notes) ? Visibility.Collapsed : Visibility.Visible;
                 _vocabNoteBlock.Text = notes;
                 UpdateMainStarVisual();

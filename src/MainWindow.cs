@@ -387,6 +387,7 @@ namespace CornerTranslator
                                 _lblStatus.Text = "خطا در پردازش تصویر";
                                 ShowToast(ex.Message, "Glass_Amber");
                             }
+                            _btnCopy.IsEnabled = true;
                             return;
                         }
                     }

@@ -45,7 +45,7 @@ namespace CornerTranslator
                 int start = reply.IndexOf('{'), end = reply.LastIndexOf('}');
                 return start >= 0 && end > start ? JsonNode.Parse(reply.Substring(start, end - start + 1)) : null;
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is JsonException || ex is InvalidOperationException) { return null; }
+            catch (Exception ex) when (ex is HttpRequestException || ex is JsonException || ex is InvalidOperationException || ex is TaskCanceledException && !ct.IsCancellationRequested) { return null; }
         }
 
         /// <summary>Corrects the translated text in the given style (Casual, Formal or Academic).</summary>
@@ -54,9 +54,13 @@ namespace CornerTranslator
             var json = await AskJsonAsync(http, baseUrl, apiKey, model,
                 "Polish the user's text in a " + style + " style, keeping its meaning. Answer only with JSON {\"corrected\": string, \"changed\": bool}.",
                 "Source: " + source + "\nText: " + text, ct).ConfigureAwait(false);
-            string? corrected = json?["corrected"]?.GetValue<string>();
-            if (corrected == null) return null;
-            return (text, json?["changed"]?.GetValue<bool>() ?? corrected != text, corrected);
+            try
+            {
+                string? corrected = json?["corrected"]?.GetValue<string>();
+                if (corrected == null) return null;
+                return (text, json?["changed"]?.GetValue<bool>() ?? corrected != text, corrected);
+            }
+            catch (InvalidOperationException) { return null; }
         }
 
         /// <summary>Translates the output back into the source language and reports whether the meaning drifted.</summary>
@@ -65,9 +69,13 @@ namespace CornerTranslator
             var json = await AskJsonAsync(http, baseUrl, apiKey, model,
                 "Translate the user's " + targetLang + " text back into " + sourceLang + ". Answer only with JSON {\"back\": string, \"issues\": bool}, issues meaning the text reads wrongly or unnaturally.",
                 output, ct).ConfigureAwait(false);
-            string? back = json?["back"]?.GetValue<string>();
-            if (back == null) return null;
-            return (back.Trim(), json?["issues"]?.GetValue<bool>() ?? false);
+            try
+            {
+                string? back = json?["back"]?.GetValue<string>();
+                if (back == null) return null;
+                return (back.Trim(), json?["issues"]?.GetValue<bool>() ?? false);
+            }
+            catch (InvalidOperationException) { return null; }
         }
     }
 }

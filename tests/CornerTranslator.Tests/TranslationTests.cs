@@ -30,6 +30,7 @@ namespace CornerTranslator.Tests
 
             Assert.True(res.Success);
             Assert.Equal("سلام دنیا", res.TranslatedText);
+            Assert.Equal("slam dnya", res.Transliteration);
             Assert.Equal("en", res.DetectedSourceLang);
             Assert.True(res.IsRtl);
             Assert.True(again.IsFromCache);
@@ -46,6 +47,16 @@ namespace CornerTranslator.Tests
             Assert.Equal("buch gut", res.TranslatedText);
             Assert.Equal("de", res.EffectiveTargetLang);
             Assert.False(res.IsRtl);
+        }
+
+        [Fact]
+        public async Task Free_tier_sends_colloquial_persian_unexpanded()
+        {
+            var translator = new TranslationService();
+            var res = await translator.TranslateAsync("چشم، الان میام", "auto", "en", new AppSettings(), CancellationToken.None);
+
+            Assert.Equal("چشم، الان میام", res.TranslatedText);
+            Assert.Equal(0, translator.LastExpansionAddedChars);
         }
 
         [Fact]
@@ -121,7 +132,7 @@ namespace CornerTranslator.Tests
         }
 
         [Fact]
-        public async Task Engine_test_uses_the_saved_settings()
+        public async Task Engine_test_uses_the_saved_settings_and_throws_when_they_fail()
         {
             using var home = new TempHome();
             SettingsService.SaveSettings(Ai());
@@ -130,6 +141,13 @@ namespace CornerTranslator.Tests
 
             Assert.Equal("سلام", res.TranslatedText);
             Assert.Equal("stub-model", translator.LastRouteLabel);
+
+            var moved = Ai();
+            moved.OpenAiBaseUrl = _stub.Url + "/nowhere";
+            SettingsService.SaveSettings(moved);
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                translator.TranslateAsync("hello", SourceLanguages.EnglishSource, SourceLanguages.PersianSource, false, CancellationToken.None));
+            Assert.Equal("پاسخی از موتور هوش مصنوعی نرسید", ex.Message);
         }
     }
 }
