@@ -1435,6 +1435,8 @@ namespace CornerTranslator
             // A hidden popup contains no point, so callers checking an outside click treat it as
             // outside.
             if (!IsVisible) return false;
+            // While the popup's own language menu is open, a click on it or anywhere else only closes the menu.
+            if (_moreLangMenu != null && _moreLangMenu.IsOpen) return true;
             try
             {
                 // Converts the device-pixel point with this window's own transform and compares it
