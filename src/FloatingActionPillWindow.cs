@@ -294,7 +294,6 @@ namespace CornerTranslator
             var btn = new Button
             {
                 ToolTip = tooltip,
-                Background = System.Windows.Media.Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 Width = 26,
                 Height = 25,
@@ -348,6 +347,7 @@ namespace CornerTranslator
         private static void ApplyHoverTemplate(Button btn, double r)
         {
             var hoverStyle = new Style(typeof(Button));
+            hoverStyle.Setters.Add(new Setter(Button.BackgroundProperty, System.Windows.Media.Brushes.Transparent));
             var trigger = new Trigger { Property = IsMouseOverProperty, Value = true };
             trigger.Setters.Add(new Setter(Button.BackgroundProperty, new DynamicResourceExtension("Glass_Hover")));
             hoverStyle.Triggers.Add(trigger);

@@ -712,9 +712,8 @@ namespace CornerTranslator
             ApplyFlatRoundedTemplate(btnSpeakBack, 6);
             btnSpeakBack.Click += async delegate(object s, RoutedEventArgs ev)
             {
-                // Replay speaks Word in the last main translation's target language, or English
-                // when none is set, not in the item's own Language.
-                await _translator.SpeakAsync(item.Word, _lastEffectiveTargetLang ?? "en", _settings.TtsMaleVoice);
+                // Replay speaks Word in the item's own Language, or English when none is stored.
+                await _translator.SpeakAsync(item.Word, string.IsNullOrEmpty(item.Language) ? "en" : item.Language, _settings.TtsMaleVoice);
             };
 
             StackPanel actionRow = new StackPanel
@@ -779,7 +778,7 @@ namespace CornerTranslator
 
             speakBtn.Click += async delegate(object sender, RoutedEventArgs e)
             {
-                await _translator.SpeakAsync(item.Word, _lastEffectiveTargetLang ?? "en", _settings.TtsMaleVoice);
+                await _translator.SpeakAsync(item.Word, string.IsNullOrEmpty(item.Language) ? "en" : item.Language, _settings.TtsMaleVoice);
             };
 
             btnMastered.Click += delegate(object sender, RoutedEventArgs e)
@@ -808,7 +807,7 @@ namespace CornerTranslator
             _flashcardPanel.Child = cardContainer;
             if (_settings.FlashcardAutoSpeak)
             {
-                await _translator.SpeakAsync(item.Word, _lastEffectiveTargetLang ?? "en", _settings.TtsMaleVoice);
+                await _translator.SpeakAsync(item.Word, string.IsNullOrEmpty(item.Language) ? "en" : item.Language, _settings.TtsMaleVoice);
             }
         }
 
@@ -1078,7 +1077,7 @@ namespace CornerTranslator
         {
             string t = _txtSource.Text == null ? "" : _txtSource.Text.Trim();
             if (string.IsNullOrWhiteSpace(t)) return;
-            string hintLang = TranslationService.LooksLikeFrench(_lastDetectedLang ?? "en") ? "fr" : "en";
+            string hintLang = TranslationService.LooksLikeFrench(t) ? "fr" : "en";
             await _translator.SpeakAsync(t, _lastDetectedLang ?? hintLang, _settings.TtsMaleVoice);
         }
 

@@ -806,7 +806,7 @@ namespace CornerTranslator
                 _lblOutputPlaceholder.Visibility = string.IsNullOrEmpty(res.TranslatedText) ? Visibility.Visible : Visibility.Collapsed;
                 _txtOutput.FlowDirection = res.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
                 
-                _lblDetectedLang.Text = $"منبع: {res.DetectedSourceLabel} → {_settings.TargetLang.ToUpper()} {(res.IsFromCache ? "(آفلاین کش)" : "")}";
+                _lblDetectedLang.Text = $"منبع: {res.DetectedSourceLabel} → {res.EffectiveTargetLang.ToUpper()} {(res.IsFromCache ? "(آفلاین کش)" : "")}";
                 
                 _lastMainAudioUrl = res.AudioUrl ?? "";
                 // The phonetic panel is shown when either the US or the UK transcription exists.
@@ -1012,11 +1012,11 @@ namespace CornerTranslator
             }
 
             string url = (Environment.GetEnvironmentVariable("CORNER_LANGUAGETOOL_URL") ?? "https://api.languagetool.org").TrimEnd('/') + "/v2/check";
-            // The form fields sent are the text, a language code derived from SourceLang (auto
-            // becomes "en") and the "picky" check level.
+            // The form fields sent are the text, a language code derived from the output's
+            // language (none becomes "en") and the "picky" check level.
             var parts = new List<KeyValuePair<string, string>>{
                 new KeyValuePair<string, string>("text", raw),
-                new KeyValuePair<string, string>("language", LanguageForLanguageTool(_settings.SourceLang == "auto" ? "en" : _settings.SourceLang)),
+                new KeyValuePair<string, string>("language", LanguageForLanguageTool(_lastEffectiveTargetLang ?? "en")),
                 new KeyValuePair<string, string>("enabledOnly", "false"),
                 new KeyValuePair<string, string>("level", "picky"),
             };

@@ -176,12 +176,12 @@ namespace CornerTranslator
                 if (result.Success && !string.IsNullOrWhiteSpace(result.TranslatedText))
                 {
                     // Paste and history happen only for a successful, non-blank result, and any
-                    // exception ends the method without a message.
+                    // exception ends the method with its message in an amber toast.
                     await _selectionWatcher.PasteTranslationToWindowAsync(targetHwnd, result.TranslatedText.Trim());
                     AddToHistory(sourceText.Trim(), result.TranslatedText.Trim(), result.DetectedSourceLang, result.EffectiveTargetLang);
                 }
             }
-            catch { }
+            catch (Exception ex) { ShowToast(ex.Message, "Glass_Amber"); }
         }
 
         private async Task TranslateExternalTextAsync(string? trimmed)

@@ -371,17 +371,19 @@ namespace CornerTranslator
                             {
                                 _btnCopy.IsEnabled = false;
                                 _lblStatus.Text = "در حال استخراج متن تصویر و ترجمه...";
-                                // Cancels any earlier token source and creates a new one before
-                                // the OCR call.
+                                // Cancels any earlier token source and creates a new one whose
+                                // token the OCR call takes.
                                 _cts?.Cancel();
                                 _cts = new CancellationTokenSource();
                                 // The OCR text replaces the source box and is then translated. A
-                                // failure in either step lands in the catch, which sets an error
-                                // status and shows the exception message.
-                                _txtSource.Text = await _translator.PerformOcrAsync(file);
+                                // newer drop or translation cancels this OCR quietly; any other
+                                // failure lands in the last catch, which sets an error status
+                                // and shows the exception message.
+                                _txtSource.Text = await _translator.PerformOcrAsync(file, _cts.Token);
                                 await TranslateNow();
                                 ShowToast("متن تصویر با موفقیت ترجمه شد", "Glass_Success");
                             }
+                            catch (OperationCanceledException) { }
                             catch (Exception ex)
                             {
                                 _lblStatus.Text = "خطا در پردازش تصویر";

@@ -227,7 +227,6 @@ public partial class MainWindow : Window
         var btn = new Button
         {
             ToolTip = tooltip,
-            Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Width = 25,
             Height = 25,
@@ -272,6 +271,7 @@ public partial class MainWindow : Window
     private static void ApplyHoverIconTemplate(Button btn, double cornerRadius)
     {
         var hoverStyle = new Style(typeof(Button));
+        hoverStyle.Setters.Add(new Setter(Button.BackgroundProperty, Brushes.Transparent));
         var hoverTrigger = new Trigger { Property = Button.IsMouseOverProperty, Value = true };
         hoverTrigger.Setters.Add(new Setter(Button.BackgroundProperty, new DynamicResourceExtension("Glass_Hover")));
         hoverStyle.Triggers.Add(hoverTrigger);

@@ -727,8 +727,10 @@ namespace CornerTranslator
                         // The lookahead requires end of text, whitespace or punctuation without
                         // consuming it, so that separator can still serve as the leading boundary
                         // of the next match. It also keeps "بدم" from matching the start of a
-                        // longer word such as "بدمزه". ZWNJ is not in either boundary set.
-                        processed = Regex.Replace(processed, @"(^|[\s،,.!?؟])" + Regex.Escape(pattern) + @"(?=$|[\s،,.!?؟])", "$1" + replacement);
+                        // longer word such as "بدمزه". ZWNJ is not in either boundary set. A rewrite
+                        // that extends its pattern, as "چه خبر" to "چه خبر است", skips text that
+                        // already has the extension.
+                        processed = Regex.Replace(processed, @"(^|[\s،,.!?؟])" + Regex.Escape(pattern) + @"(?=$|[\s،,.!?؟])" + (replacement.StartsWith(pattern) ? "(?!" + Regex.Escape(replacement.Substring(pattern.Length)) + ")" : ""), "$1" + replacement);
                     }
                 }
             }
@@ -744,10 +746,10 @@ namespace CornerTranslator
                     var rule = FormalReplacements[i];
                     string pattern = rule.Key;
                     string replacement = FormalReplacements[i].Value;
-                    // This is a plain ordinal substring replace of every occurrence with no
-                    // word-boundary check, applied in list order so later rules see earlier
-                    // output. For example, "یک لحظه صبر کن" becomes "یک لحظه لطفاً صبر بفرمایید".
-                    processed = processed.Replace(pattern, replacement);
+                    // Whole words only, with the same boundaries as the colloquial rules, applied
+                    // in list order so later rules see earlier output. For example, "یک لحظه صبر
+                    // کن" becomes "یک لحظه لطفاً صبر بفرمایید", while "ممنونم" stays as it is.
+                    processed = Regex.Replace(processed, @"(^|[\s،,.!?؟])" + Regex.Escape(pattern) + (pattern.EndsWith(" ") ? "" : @"(?=$|[\s،,.!?؟])"), "$1" + replacement);
                 }
             }
 

@@ -725,8 +725,11 @@ namespace CornerTranslator
             };
 
             // The active target becomes the source and backLang the target; the request is not
-            // tied to _cts, so ClosePopup and newer translations do not cancel it.
-            var res = await _translator.TranslateAsync(translated, _activeTargetLang, backLang, checkSettings, CancellationToken.None);
+            // tied to _cts, so ClosePopup and newer translations do not cancel it. A thrown error
+            // counts as a failed check.
+            TranslationResult res;
+            try { res = await _translator.TranslateAsync(translated, _activeTargetLang, backLang, checkSettings, CancellationToken.None); }
+            catch (Exception) { res = new TranslationResult(); }
             if (res.Success)
             {
                 // Flow direction follows the script of the returned text, since the source
@@ -863,7 +866,6 @@ namespace CornerTranslator
             // recolors Stroke or Fill.
             var btn = new Button();
             btn.ToolTip = tooltip;
-            btn.Background = System.Windows.Media.Brushes.Transparent;
             btn.BorderThickness = new Thickness(0);
             btn.Width = 24; btn.Height = 24;
             btn.Margin = new Thickness(2, 0, 0, 0);
@@ -914,8 +916,10 @@ namespace CornerTranslator
             template.Triggers.Add(pressTrigger);
 
             // Hover goes through a Style trigger that sets Background to the Glass_Hover resource,
-            // which the template's Border picks up through its TemplatedParent binding.
+            // which the template's Border picks up through its TemplatedParent binding. The
+            // transparent base is a style setter too, since a local value would outrank the trigger.
             var hoverStyle = new Style(typeof(Button));
+            hoverStyle.Setters.Add(new Setter(Control.BackgroundProperty, System.Windows.Media.Brushes.Transparent));
             var hoverTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hoverTrigger.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Glass_Hover")));
             hoverStyle.Triggers.Add(hoverTrigger);
@@ -1122,7 +1126,10 @@ namespace CornerTranslator
                 else
                 {
                     // The service's message is shown when present, otherwise a generic error text,
-                    // in amber.
+                    // in amber. The previous translation and its actions are cleared, since they
+                    // belong to another language or tone.
+                    _txtTranslation.Text = "";
+                    _bottomActionRow.Visibility = Visibility.Collapsed;
                     _lblStatus.Text = string.IsNullOrEmpty(res.ErrorMessage) ? "خطا در ترجمه" : res.ErrorMessage;
                     _lblStatus.SetResourceReference(Control.ForegroundProperty, "Glass_Amber");
                 }

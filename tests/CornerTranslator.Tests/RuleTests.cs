@@ -102,6 +102,7 @@ namespace CornerTranslator.Tests
             Assert.Equal("en", formal.EffectiveTargetLang);
             Assert.DoesNotContain(formal.TranslatedText, formal.Alternatives);
             Assert.StartsWith("حتماً، با کمال میل،", PersianEngine.PreparePersianForMachineTranslation("چشم، الان میام", "Natural"));
+            Assert.Equal("ممنونم، لطفاً صبر بفرمایید", PersianEngine.PreparePersianForMachineTranslation("ممنونم، صبر کن", "Formal"));
         }
     }
 }

@@ -65,6 +65,8 @@ namespace CornerTranslator.Tests
             var res = await new TranslationService().TranslateAsync("good book", "en", "en", new AppSettings(), CancellationToken.None);
             Assert.Equal("fa", res.EffectiveTargetLang);
             Assert.Equal("خوب کتاب", res.TranslatedText);
+            var fa = await new TranslationService().TranslateAsync("کتاب خوب", "fa", "fa", new AppSettings { LastForeignTarget = "de" }, CancellationToken.None);
+            Assert.Equal("de", fa.EffectiveTargetLang);
         }
 
         [Fact]
