@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Automation;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using System.Windows.Threading;

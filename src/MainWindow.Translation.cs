@@ -10,11 +10,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,20 +20,15 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using System.Windows.Threading;
 using Clipboard = System.Windows.Clipboard;
-using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using Brush = System.Windows.Media.Brush;
-using ComboBox = System.Windows.Controls.ComboBox;
 using Forms = System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace CornerTranslator
 {

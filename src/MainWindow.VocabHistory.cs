@@ -9,18 +9,14 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using UiBrushes = System.Windows.Media.Brushes;
-using UiColor = System.Windows.Media.Color;
 using WpfClipboard = System.Windows.Clipboard;
-using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 
 namespace CornerTranslator

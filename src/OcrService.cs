@@ -15,7 +15,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
-using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
