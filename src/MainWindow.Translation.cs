@@ -1176,7 +1176,7 @@ namespace CornerTranslator
                 for (int g = 0; g < res.Dictionary!.Count; g++)
                 {
                     var grp = res.Dictionary[g];
-                    var gp = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(0, 2, 0, 3), FlowDirection = isRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight };
+                    var groupPanel = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(0, 2, 0, 3), FlowDirection = isRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight };
                     
                     var posTitle = new TextBlock
                     {
@@ -1186,17 +1186,17 @@ namespace CornerTranslator
                         Margin = new Thickness(0, 0, 0, 2)
                     };
                     posTitle.SetResourceReference(TextBlock.ForegroundProperty, "Glass_Accent");
-                    gp.Children.Add(posTitle);
+                    groupPanel.Children.Add(posTitle);
 
                     var chipsWrap = new WrapPanel();
                     // Each meaning becomes a chip. Clicking a chip copies that meaning only and
                     // leaves the main output unchanged.
                     for (int m = 0; m < grp.Meanings.Count; m++)
                     {
-                        string mt = grp.Meanings[m];
+                        string meaning = grp.Meanings[m];
                         var chip = new Button
                         {
-                            Content = mt,
+                            Content = meaning,
                             FontSize = 11,
                             Padding = new Thickness(8, 2.5, 8, 2.5),
                             Margin = new Thickness(0, 0, 5, 4),
@@ -1209,7 +1209,6 @@ namespace CornerTranslator
                         chip.SetResourceReference(Button.BorderBrushProperty, "Glass_Border");
                         ApplyFlatRoundedTemplate(chip, 6);
 
-                        string captured = mt;
                         chip.Click += (_, _) =>
                         {
                             try
@@ -1218,18 +1217,18 @@ namespace CornerTranslator
                                 // _lastSelfCopiedText already holds it when the clipboard changes.
                                 // Clipboard failures are swallowed, so a locked clipboard gives no
                                 // toast and no error.
-                                _lastSelfCopiedText = captured.Trim();
-                                Clipboard.SetText(captured.Trim());
+                                _lastSelfCopiedText = meaning.Trim();
+                                Clipboard.SetText(meaning.Trim());
                                 // Toast text is cut at 26 characters. A 30-character meaning shows
                                 // its first 26 characters followed by "...".
-                                ShowToast("✓ کپی شد: " + (captured.Length > 26 ? captured.Substring(0, 26) + "..." : captured), "Glass_Success");
+                                ShowToast("✓ کپی شد: " + (meaning.Length > 26 ? meaning.Substring(0, 26) + "..." : meaning), "Glass_Success");
                             }
                             catch { }
                         };
                         chipsWrap.Children.Add(chip);
                     }
-                    gp.Children.Add(chipsWrap);
-                    _dictStack.Children.Add(gp);
+                    groupPanel.Children.Add(chipsWrap);
+                    _dictStack.Children.Add(groupPanel);
                 }
             }
             
@@ -1240,12 +1239,12 @@ namespace CornerTranslator
                 // group with no meanings adds nothing.
                 for (int d = 0; d < Math.Min(res.Definitions!.Count, 2); d++)
                 {
-                    var dfg = res.Definitions[d];
-                    if (dfg.Meanings.Count > 0)
+                    var definition = res.Definitions[d];
+                    if (definition.Meanings.Count > 0)
                     {
                         var defBlock = new TextBlock
                         {
-                            Text = $"تعریف ({dfg.PartOfSpeech}): {dfg.Meanings[0]}",
+                            Text = $"تعریف ({definition.PartOfSpeech}): {definition.Meanings[0]}",
                             FontSize = 11,
                             TextWrapping = TextWrapping.Wrap,
                             Margin = new Thickness(0, 3, 0, 2)

@@ -929,9 +929,9 @@ namespace CornerTranslator
                 return;
             }
 
-            for (int indexcount = 0; indexcount < filtered.Count; indexcount++)
+            for (int i = 0; i < filtered.Count; i++)
             {
-                HistoryItem item = filtered[indexcount];
+                HistoryItem item = filtered[i];
                 Border card = new Border();
                 card.SetResourceReference(Border.BackgroundProperty, "Glass_Card");
                 card.SetResourceReference(Border.BorderBrushProperty, "Glass_Border");
@@ -964,7 +964,6 @@ namespace CornerTranslator
                 stack.Children.Add(translatedText);
                 card.Child = stack;
 
-                HistoryItem captured = item;
                 // Clicking a card closes the history overlay, refreshes the header tabs and puts
                 // only the source text back into the input box. The saved translation is not
                 // written to the output here.
@@ -972,7 +971,7 @@ namespace CornerTranslator
                 {
                     _historyOverlay.Visibility = Visibility.Collapsed;
                     UpdateHeaderTabsVisual();
-                    _txtSource.Text = captured.SourceText;
+                    _txtSource.Text = item.SourceText;
                 };
                 _historyStack.Children.Add(card);
             }

@@ -240,11 +240,11 @@ namespace CornerTranslator
                 int msg = wParam.ToInt32();
                 if (msg == Win32Interop.WM_LBUTTONDOWN)
                 {
-                    var s = (Win32Interop.MSLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32Interop.MSLLHOOKSTRUCT));
+                    var s = Marshal.PtrToStructure<Win32Interop.MSLLHOOKSTRUCT>(lParam);
                     // The point is copied into a local so the posted lambda keeps this press's
                     // value.
                     Win32Interop.POINT downPtCopy = s.pt;
-                    _dispatcher.BeginInvoke((Action)(() => { var h = MouseDownPoint; if (h != null) h(downPtCopy); }));
+                    _dispatcher.BeginInvoke(() => MouseDownPoint?.Invoke(downPtCopy));
 
                     if (_enabled)
                     {
@@ -267,7 +267,7 @@ namespace CornerTranslator
                 {
                     // Cleared first, so a release without a matching tracked press is ignored.
                     _isTrackingDown = false;
-                    var s = (Win32Interop.MSLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32Interop.MSLLHOOKSTRUCT));
+                    var s = Marshal.PtrToStructure<Win32Interop.MSLLHOOKSTRUCT>(lParam);
 
                     // Larger of the horizontal and vertical offsets. Example: down at (100,100)
                     // and up at (104,109) gives dist = 9.
@@ -329,10 +329,10 @@ namespace CornerTranslator
 
                                 // Posting keeps the hook callback short; the whole capture runs
                                 // later on the dispatcher thread.
-                                _dispatcher.BeginInvoke((Action)(() =>
+                                _dispatcher.BeginInvoke(() =>
                                 {
                                     ProcessSelectionAsync(upPt, fgWnd, fgRect, saveFlag, plainMode, isDoubleClick);
-                                }));
+                                });
                             }
                         }
                     }
@@ -360,8 +360,7 @@ namespace CornerTranslator
             {
                 Win32Interop.POINT pt;
                 Win32Interop.GetCursorPos(out pt);
-                var handler = SelectionCaptured;
-                if (handler != null) handler(text, pt, hwnd, saveToVocab);
+                SelectionCaptured?.Invoke(text, pt, hwnd, saveToVocab);
             }
         }
 
@@ -486,17 +485,15 @@ namespace CornerTranslator
                 {
                     string trimmed = text.Trim();
                     // Only the length of the captured text is logged, not the text itself.
-                    SelectionWatcher.LogTrace(string.Format("Captured ({0}/{1}, plain={2}, save={3}): len={4}", cls, procName, plainPillMode, saveToVocab, trimmed.Length));
+                    LogTrace(string.Format("Captured ({0}/{1}, plain={2}, save={3}): len={4}", cls, procName, plainPillMode, saveToVocab, trimmed.Length));
                     // The mode fixed at mouse-up chooses which single event is raised.
                     if (plainPillMode)
                     {
-                        var plainHandler = PlainSelectionCaptured;
-                        if (plainHandler != null) plainHandler(trimmed, upPt, fg, procName);
+                        PlainSelectionCaptured?.Invoke(trimmed, upPt, fg, procName);
                     }
                     else
                     {
-                        var handler = SelectionCaptured;
-                        if (handler != null) handler(trimmed, upPt, fg, saveToVocab);
+                        SelectionCaptured?.Invoke(trimmed, upPt, fg, saveToVocab);
                     }
                 }
             }
@@ -569,7 +566,7 @@ namespace CornerTranslator
                 return default(UiaReadResult);
             }
 
-            var uiaTask = Task.Run(new Func<UiaReadResult>(TryReadViaUiAutomation));
+            var uiaTask = Task.Run(TryReadViaUiAutomation);
             var done = await Task.WhenAny(uiaTask, Task.Delay(75)).ConfigureAwait(true);
             // By this point uiaTask has completed, so awaiting it only unwraps its result.
             return done == uiaTask ? await uiaTask : default(UiaReadResult);
@@ -589,7 +586,7 @@ namespace CornerTranslator
                 // With ignoreDefaultValue true, an unsupported property comes back as a non-bool
                 // sentinel, which the type check treats as not a password.
                 var isPwd = focused.GetCurrentPropertyValue(AutomationElement.IsPasswordProperty, true);
-                if (isPwd is bool && (bool)isPwd) { result.IsPassword = true; return result; }
+                if (isPwd is true) { result.IsPassword = true; return result; }
 
                 object tpo;
                 if (focused.TryGetCurrentPattern(TextPattern.Pattern, out tpo))
