@@ -755,13 +755,13 @@ namespace CornerTranslator
             _lblStatus.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Glass_Accent");
             
             string srcFinal, tgtFinal;
-            // The text is passed through Expander only when AI features are allowed and the
-            // expander setting is on. Otherwise the raw text is sent.
-            string txtEff = (_settings.EffectiveAllowsAi && _settings.UseSourceExpander) ? PersianEngine.PreparePersianForMachineTranslation(text, _settings.AiTone) : text;
+            // The text is passed through the source expander only when AI features are allowed
+            // and the expander setting is on. Otherwise the raw text is sent.
+            string effectiveText = (_settings.EffectiveAllowsAi && _settings.UseSourceExpander) ? PersianEngine.PreparePersianForMachineTranslation(text, _settings.AiTone) : text;
 
             if (_settings.SmartAutoFlip)
             {
-                bool isFa = TranslationService.IsMostlyPersianOrArabic(txtEff);
+                bool isFa = TranslationService.IsMostlyPersianOrArabic(effectiveText);
                 srcFinal = isFa ? SourceLanguages.FaSource : _settings.SourceLang;
                 tgtFinal = isFa ? SourceLanguages.FaSource : _settings.TargetLang;
             }
@@ -786,7 +786,7 @@ namespace CornerTranslator
             DateTime t0 = DateTime.UtcNow;
             try
             {
-                TranslationResult res = await _translator.TranslateAsync(txtEff, srcFinal, tgtFinal, saveToHistory, ct);
+                TranslationResult res = await _translator.TranslateAsync(effectiveText, srcFinal, tgtFinal, saveToHistory, ct);
                 // A newer request has started, so this late result is dropped and does not
                 // overwrite newer output.
                 if (ct.IsCancellationRequested) return;
@@ -1389,9 +1389,9 @@ namespace CornerTranslator
         private void UpdateMainStarVisual()
         {
             if (_btnMainStar == null || _iconMainStar == null || _lblMainStarText == null) return;
-            string txtS = _txtSource.Text?.Trim() ?? "";
-            string txtT = _txtOutput.Text?.Trim() ?? "";
-            bool isActive = (!string.IsNullOrEmpty(txtS) && IsWordInVocab(txtS)) || (!string.IsNullOrEmpty(txtT) && IsWordInVocab(txtT));
+            string sourceText = _txtSource.Text?.Trim() ?? "";
+            string outputText = _txtOutput.Text?.Trim() ?? "";
+            bool isActive = (!string.IsNullOrEmpty(sourceText) && IsWordInVocab(sourceText)) || (!string.IsNullOrEmpty(outputText) && IsWordInVocab(outputText));
 
             _lblMainStarText.Text = isActive ? "ذخیره شده" : "ذخیره";
             _lblMainStarText.SetResourceReference(TextBlock.ForegroundProperty, isActive ? "Glass_Amber" : "Glass_TextSecondary");
