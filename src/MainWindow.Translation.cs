@@ -58,15 +58,15 @@ namespace CornerTranslator
                     }
                     if (System.Windows.Clipboard.ContainsText(System.Windows.TextDataFormat.Text))
                     {
-                        string txt2 = System.Windows.Clipboard.GetText(System.Windows.TextDataFormat.Text);
-                        if (!string.IsNullOrWhiteSpace(txt2))
-                            return txt2;
+                        string ansiText = System.Windows.Clipboard.GetText(System.Windows.TextDataFormat.Text);
+                        if (!string.IsNullOrWhiteSpace(ansiText))
+                            return ansiText;
                     }
                     if (System.Windows.Clipboard.ContainsText())
                     {
-                        string txt3 = System.Windows.Clipboard.GetText();
-                        if (!string.IsNullOrWhiteSpace(txt3))
-                            return txt3;
+                        string defaultText = System.Windows.Clipboard.GetText();
+                        if (!string.IsNullOrWhiteSpace(defaultText))
+                            return defaultText;
                     }
                     // Marks that the raw Win32 path has started, so the catch block knows to
                     // attempt CloseClipboard.

@@ -193,8 +193,8 @@ namespace CornerTranslator
                 {
                     // GetModuleHandle with null returns the handle of the executable that created
                     // the process.
-                    IntPtr hMod2 = Win32Interop.GetModuleHandle(null);
-                    _hookId = Win32Interop.SetWindowsHookEx(Win32Interop.WH_MOUSE_LL, _hookProc, hMod2, 0);
+                    IntPtr hExe = Win32Interop.GetModuleHandle(null);
+                    _hookId = Win32Interop.SetWindowsHookEx(Win32Interop.WH_MOUSE_LL, _hookProc, hExe, 0);
                 }
 
                 // Fallback B: fully NULL module handle.
